@@ -61,10 +61,27 @@ public sealed class PlatformTrust
     {if(!condition) throw new CryptographicException("A platform signature did not verify.");}
 }
 
-public sealed record VerifiedManifest(int GameId,int BuildId,bool ProtectAgainstUnauthorizedExecution,string PublisherKeyId,string ArgumentName,string Delivery,bool IncludeBetaAccess=false);
+public sealed record VerifiedManifest(int GameId,int BuildId,bool ProtectAgainstUnauthorizedExecution,string PublisherKeyId,string ArgumentName,string Delivery,bool IncludeBetaAccess=false)
+{
+    public static VerifiedManifest FromClaims(JsonElement root,int buildId)
+    {
+        var credentials = root.GetProperty("credentialInjection");
+        // credentialInjection must be present but may be JSON null; when null, key ID,
+        // argument name and delivery are all null.
+        var present = credentials.ValueKind != JsonValueKind.Null;
+        return new VerifiedManifest(root.GetProperty("gameId").GetInt32(), buildId,
+            root.GetProperty("protectAgainstUnauthorizedExecution").GetBoolean(),
+            present ? credentials.GetProperty("publisherKeyId").GetString() : null,
+            present ? credentials.GetProperty("argumentName").GetString() : null,
+            present ? credentials.GetProperty("delivery").GetString() : null,
+            root.TryGetProperty("includeBetaAccess", out var beta) && beta.GetBoolean());
+    }
+}
 public sealed record BetaDecision(string State,int? ProgramId,DateTimeOffset? ExpiresAt);
 public sealed record PlayerTicket(string KeyId,string Ticket)
 {
+    public string? Audience{get;init;}
+    public string? ProgramTicket{get;init;}
     /// <summary>
     /// Prints only the key ID, so the ticket text stays out of logs.
     /// </summary>

@@ -12,8 +12,14 @@ namespace ReferenceGame
         private const int MaxProofBytes = 16 * 1024;
         private readonly int _gameId;
         private readonly PlatformTrust _trust;
+        private readonly Launch? _launch;
+        private readonly VerifiedManifest? _manifest;
 
         public Receiver(int gameId, PlatformTrust trust) { _gameId = gameId; _trust = trust; }
+
+        /// <summary>For a Windows launch, whose manifest came verified over the launcher pipe.</summary>
+        public Receiver(Launch launch, VerifiedManifest manifest) : this(launch.GameId, null!)
+        { _launch = launch; _manifest = manifest; }
 
         public VerifiedManifest? VerifyInstallation()
         {
@@ -48,16 +54,7 @@ namespace ReferenceGame
                         file.GetProperty("path").GetString() == entryPoint &&
                         file.GetProperty("sha256").GetString() == digest))
                     throw new CryptographicException("This executable is not the one the manifest declares.");
-                var credentials = root.GetProperty("credentialInjection");
-                // credentialInjection must be present but may be JSON null; when null, key ID,
-                // argument name and delivery are all null.
-                var present = credentials.ValueKind != JsonValueKind.Null;
-                return new VerifiedManifest(_gameId, root.GetProperty("buildId").GetInt32(),
-                    root.GetProperty("protectAgainstUnauthorizedExecution").GetBoolean(),
-                    present ? credentials.GetProperty("publisherKeyId").GetString() : null,
-                    present ? credentials.GetProperty("argumentName").GetString() : null,
-                    present ? credentials.GetProperty("delivery").GetString() : null,
-                    root.TryGetProperty("includeBetaAccess", out var beta) && beta.GetBoolean());
+                return VerifiedManifest.FromClaims(root, root.GetProperty("buildId").GetInt32());
             }
             // No platform.json in any parent folder gives null rather than an exception.
             return null;
@@ -178,6 +175,21 @@ namespace ReferenceGame
                     root.GetProperty("nonce").GetString()!, 32, cancellation) != "RECORDED")
                 throw new CryptographicException("The store did not confirm this build's preview handoff.");
             return new BetaDecision(state, program, until);
+        }
+
+        /// <summary>Checks the launch's auth object, with the ticket merged in, against this launch.</summary>
+        public PlayerTicket VerifyTicket(Dictionary<string, string?> auth, Dictionary<string, string> origins)
+        {
+            var keyId = auth.GetValueOrDefault("keyId");
+            var ticket = auth.GetValueOrDefault("ticket");
+            var audience = auth.GetValueOrDefault("audience");
+            // With ownership required, only the purposes an ownership proof accepts may launch.
+            if (auth.GetValueOrDefault("version") != "1" || keyId == null || keyId != _manifest!.PublisherKeyId ||
+                string.IsNullOrEmpty(ticket) || audience == null || !origins.ContainsValue(audience) ||
+                _launch!.RequireOwnership && auth.GetValueOrDefault("purpose") is not ("play" or "preview"))
+                throw new CryptographicException("The launch credential does not match this game.");
+            return new PlayerTicket(keyId, ticket)
+                { Audience = audience, ProgramTicket = auth.GetValueOrDefault("programTicket") };
         }
 
         private static byte[] ReadBounded(string path, int limit)

@@ -1,6 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using Bellario.GameSdk.ReferenceGame;
+using ReferenceGame;
 using Bellario.Platform;
 
 namespace Bellario.GameSdk;
