@@ -45,6 +45,6 @@ try
 }
 catch (Exception e) when (e is CryptographicException or GameSdkException)
 {
-    Console.WriteLine($"Refused: {e.Message}");
+    Console.WriteLine($"Refused{(e is GameSdkException sdk ? $" ({sdk.Kind})" : "")}: {e.Message}");
     return 1;
 }

@@ -71,7 +71,7 @@ public class LaunchTests : StoreHost
     public async Task WindowsLaunchNeedsOwnershipAndSendsItsReceipt()
     {
         var (exitCode, output) = await LaunchAsync(new LaunchOptions(Windows: true));
-        Assert.Equal((1, "Refused: The signed game launch could not be verified."), (exitCode, output.Trim()));
+        Assert.Equal((1, "Refused (Forbidden): The signed game launch could not be verified."), (exitCode, output.Trim()));
         Store.GrantOwnership("p-ada", 1001);
         Store.GrantBeta("p-ada", 1001, 42, DateTimeOffset.UtcNow.AddDays(7));
         (exitCode, output) = await LaunchAsync(new LaunchOptions(Windows: true));
