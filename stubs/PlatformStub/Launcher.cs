@@ -36,6 +36,9 @@ public sealed class PlatformKeys
     public static Dictionary<string, object> Header(SigningKey key, string type) =>
         new() { ["alg"] = "ES256", ["typ"] = type, ["kid"] = key.Id, ["kcrt"] = key.Certificate };
 
+    /// <summary>An attached JWS of the claims, as the gate's ownership proofs and launch permits are.</summary>
+    public static string Sign(SigningKey key, string type, object claims) => Jws(key.Key, Header(key, type), JsonSerializer.SerializeToUtf8Bytes(claims));
+
     /// <summary>Compact ES256 JWS; a detached one leaves the payload segment empty but signs it all the same.</summary>
     public static string Jws(ECDsa key, Dictionary<string, object> header, byte[] content, bool detached = false)
     {
@@ -165,11 +168,8 @@ public sealed class Launcher(Store store, string origin)
         {
             // The gate proves ownership, or active beta access for a preview, to a fresh challenge.
             if (options.Protect)
-                Pass(Receiver.GateFlag, Pipe("gate", challenge => purpose == "none" ? "DENIED" : PlatformKeys.Jws(LaunchKey.Key,
-                    PlatformKeys.Header(LaunchKey, PlatformTrust.OwnershipType), JsonSerializer.SerializeToUtf8Bytes(new
-                    {
-                        v = 1, gid = game.GameId, bid = game.Build, chl = challenge, pur = purpose, iat = Unix(null), exp = Unix(null) + 300
-                    }))));
+                Pass(Receiver.GateFlag, Pipe("gate", challenge => purpose == "none" ? "DENIED" : PlatformKeys.Sign(LaunchKey, PlatformTrust.OwnershipType,
+                    new { v = 1, gid = game.GameId, bid = game.Build, chl = challenge, pur = purpose, iat = Unix(null), exp = Unix(null) + 300 })));
             if (options.Delivery == "argument") Pass(TicketArgument, ticket);
             if (options.Delivery == "named-pipe")
                 Pass(TicketArgument, Pipe("ticket", _ => JsonSerializer.Serialize(new { version = 1, keyId = game.PublisherKeyId, ticket }), reads: false));
@@ -177,12 +177,11 @@ public sealed class Launcher(Store store, string origin)
             if (options.Beta != null)
             {
                 var nonce = Secret(16);
-                Pass("--bellario-gamestore-permit", PlatformKeys.Jws(LaunchKey.Key, PlatformKeys.Header(LaunchKey, "bellario-gamestore-launch+jws"),
-                    JsonSerializer.SerializeToUtf8Bytes(new
-                    {
-                        v = 1, gid = game.GameId, bid = game.Build, pur = options.Beta, iat = Unix(null), exp = Unix(null) + 300, nonce,
-                        beta = new { state = beta.State, programId = beta.ProgramId, expiresAt = beta.ExpiresAt is { } until ? Unix(until) : (long?)null }
-                    })));
+                Pass("--bellario-gamestore-permit", PlatformKeys.Sign(LaunchKey, "bellario-gamestore-launch+jws", new
+                {
+                    v = 1, gid = game.GameId, bid = game.Build, pur = options.Beta, iat = Unix(null), exp = Unix(null) + 300, nonce,
+                    beta = new { state = beta.State, programId = beta.ProgramId, expiresAt = beta.ExpiresAt is { } until ? Unix(until) : (long?)null }
+                }));
                 if (options.Beta == "preview") Pass("--bellario-gamestore-preview", Pipe("preview", line => line == nonce ? "RECORDED" : "REJECTED"));
             }
         }

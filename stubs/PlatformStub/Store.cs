@@ -288,7 +288,7 @@ public sealed class Store(Seed seed)
     /// <summary>Stores a value under a fresh 43-character base64url secret, the form Receiver accepts for tickets.</summary>
     private static string Add<T>(Dictionary<string, T> table, T value)
     {
-        var secret = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
+        var secret = Launcher.Secret(32);
         table[secret] = value;
         return secret;
     }

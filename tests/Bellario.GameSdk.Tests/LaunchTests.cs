@@ -22,7 +22,6 @@ public class LaunchTests : StoreHost
 
     private static PlatformTrust Trust(PlatformKeys keys) => new(JsonDocument.Parse(keys.RootSet()).RootElement);
     private static SigningKey Certify(PlatformKeys keys, string use) => keys.Certify(use, DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddHours(1));
-    private static string Sign(SigningKey key, string type, object claims) => PlatformKeys.Jws(key.Key, PlatformKeys.Header(key, type), JsonSerializer.SerializeToUtf8Bytes(claims));
 
     [Theory]
     [InlineData("argument")]
@@ -99,7 +98,7 @@ public class LaunchTests : StoreHost
         Assert.Throws<CryptographicException>(() => trust.VerifyManifest(Manifest(Certify(new PlatformKeys(), "package"), PlatformTrust.ManifestType), manifest));
         Assert.Throws<CryptographicException>(() => trust.VerifyManifest(Manifest(package, PlatformTrust.ManifestType, critical: true), manifest));
         var later = keys.Certify("launch", DateTimeOffset.UtcNow.AddHours(1), DateTimeOffset.UtcNow.AddHours(2));
-        var proof = Sign(later, PlatformTrust.OwnershipType, new { v = 1 });
+        var proof = PlatformKeys.Sign(later, PlatformTrust.OwnershipType, new { v = 1 });
         trust.VerifyOwnershipProof(proof, DateTimeOffset.UtcNow.AddMinutes(90));
         Assert.Throws<CryptographicException>(() => trust.VerifyOwnershipProof(proof, DateTimeOffset.UtcNow));
         Assert.Throws<CryptographicException>(() => trust.VerifyOwnershipProof(proof, DateTimeOffset.UtcNow.AddHours(3)));
@@ -114,7 +113,7 @@ public class LaunchTests : StoreHost
         async Task<bool> Confirm(Func<string, object> claims)
         {
             var pipe = "test-gate-" + Guid.NewGuid().ToString("N");
-            var gate = Launcher.Serve(pipe, true, challenge => Sign(key, PlatformTrust.OwnershipType, claims(challenge!)), default);
+            var gate = Launcher.Serve(pipe, true, challenge => PlatformKeys.Sign(key, PlatformTrust.OwnershipType, claims(challenge!)), default);
             var confirmed = await receiver.ConfirmOwnership(new VerifiedManifest(1001, 7, true, "key", "--ticket", "argument"), pipe, default);
             await gate;
             return confirmed;
@@ -147,7 +146,7 @@ public class LaunchTests : StoreHost
         var key = Certify(keys, "launch");
         var receiver = new Receiver(1001, Trust(keys));
         Task<BetaDecision> Receive(int? programId, long expiresAt) => receiver.ReceiveBeta(new VerifiedManifest(1001, 7, false, "key", "--ticket", "argument", true),
-            Sign(key, "bellario-gamestore-launch+jws", new { v = 1, gid = 1001, bid = 7, pur = "play", iat = Now, exp = Now + 300, nonce = "n", beta = new { state = "active", programId, expiresAt } }),
+            PlatformKeys.Sign(key, "bellario-gamestore-launch+jws", new { v = 1, gid = 1001, bid = 7, pur = "play", iat = Now, exp = Now + 300, nonce = "n", beta = new { state = "active", programId, expiresAt } }),
             null!, default);
         await Assert.ThrowsAsync<CryptographicException>(() => Receive(null, Now + 3600));
         Assert.Equal("expired", (await Receive(42, Now - 60)).State);
