@@ -172,7 +172,7 @@ public sealed class Store(Seed seed)
             int from = Offset(cursor, board.Count), size = pageSize is > 0 and <= 100 ? pageSize.Value : 10, mine = board.FindIndex(b => b.Subject == subject);
             var entries = board.Skip(from).Take(size).Select((b, i) =>
                 new RankingEntry(from + i + 1, Player(b.Subject).DisplayName, Player(b.Subject).Handle, b.Score, b.Subject == subject)).ToArray();
-            return Ok(new RankingStandings(gameId, category, entries, from + size < board.Count ? (from + size).ToString() : "",
+            return Ok(new RankingStandings(gameId, category, entries, from + size < board.Count ? (from + size).ToString() : null,
                 mine < 0 ? new RankingViewer("unranked", null, null) : new RankingViewer("ranked", mine + 1, board[mine].Score)));
         });
         app.MapPost("/api/moderation/game-reports/v1/{gameId:int}", (int gameId, BodyReport b, HttpContext c) =>

@@ -90,7 +90,7 @@ public class StoreTests : StoreHost
         Assert.Equal(new RankingViewer("ranked", 2, 70), first.Viewer);
         var last = await player.StandingsAsync("high-score", first.NextCursor, 2);
         Assert.Equal([(3, "bo")], last.Entries.Select(e => (e.Rank, e.Handle)));
-        Assert.Equal("", last.NextCursor);
+        Assert.Null(last.NextCursor);
         Assert.Equal(new RankingViewer("unranked", null, null), (await player.StandingsAsync("time-trial")).Viewer);
     }
 

@@ -17,7 +17,7 @@ public sealed record RankingStandings(
     int GameId,
     RankingCategory Category,
     RankingEntry[] Entries,
-    string NextCursor,
+    string? NextCursor,
     RankingViewer Viewer);
 
 /// <summary>

@@ -30,7 +30,8 @@ public sealed partial class WindowsLaunch
         int gameId, bool requireOwnership, string rootJwks, string[] args,
         CancellationToken ct = default, TimeSpan? timeout = null)
     {
-        Dictionary<string, string?> launch;
+        Dictionary<string, string?> launch, auth;
+        LaunchPackage package;
         try
         {
             var file = Initializer.ValueOf<string>(args, "--file");
@@ -44,8 +45,9 @@ public sealed partial class WindowsLaunch
             using var rsa = RSA.Create();
             rsa.ImportSubjectPublicKeyInfo(
                 Convert.FromBase64String(Initializer.ValueOf<string>(args, "--establish-key") ?? string.Empty), out _);
-            // With a timeout, its token replaces the caller's token for the pipe receive.
-            using var cts = timeout is null ? null : new CancellationTokenSource(timeout.Value);
+            // With a timeout, the pipe receive also ends when it elapses.
+            using var cts = timeout is null ? null : CancellationTokenSource.CreateLinkedTokenSource(ct);
+            cts?.CancelAfter(timeout!.Value);
             launch = await GameSecureLaunch.ReceiveWindowsLaunchAsync(
                 file,
                 Initializer.ValueOf<string>(args, "--startup") ?? string.Empty, rsa.ToXmlString(false), cts?.Token ?? ct);
@@ -58,16 +60,16 @@ public sealed partial class WindowsLaunch
             }
             // A launch issued for another game is rejected.
             if (!string.Equals(launch["gameId"], gameId.ToString(), StringComparison.Ordinal)) throw InvalidLaunch();
+            using var packageDoc = JsonDocument.Parse(GameSdkJson.B64(launch["package"]!));
+            using var authDoc = JsonDocument.Parse(GameSdkJson.B64(launch["auth"]!));
+            package = Import(packageDoc.RootElement);
+            auth = GameSdkJson.Object(authDoc.RootElement);
+            // The ticket travels separately over the pipe and is merged into the auth object before
+            // verification.
+            auth["ticket"] = launch["ticket"];
         }
         catch (Exception ex) when (ex is not GameSdkException) { throw InvalidLaunch(); }
 
-        using var packageDoc = JsonDocument.Parse(GameSdkJson.B64(launch!["package"]!));
-        using var authDoc = JsonDocument.Parse(GameSdkJson.B64(launch["auth"]!));
-        var package = Import(packageDoc.RootElement);
-        var auth = GameSdkJson.Object(authDoc.RootElement);
-        // The ticket travels separately over the pipe and is merged into the auth object before
-        // verification.
-        auth["ticket"] = launch["ticket"];
         ReferenceGame.Launch facts;
         PlayerTicket player;
         BetaDecision? beta = null;
