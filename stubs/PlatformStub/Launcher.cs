@@ -146,9 +146,7 @@ public sealed class Launcher(Store store, string origin)
             {
                 gameId = game.GameId, startup, ticket,
                 package = Base64(new { buildId = game.Build, manifest = Convert.ToBase64String(install.Manifest), signature = install.Signature }),
-                auth = Base64(programTicket == null
-                    ? new { version = 1, keyId = game.PublisherKeyId, audience = origin, purpose }
-                    : (object)new { version = 1, keyId = game.PublisherKeyId, audience = origin, purpose, programTicket }),
+                auth = Base64(new { version = 1, keyId = game.PublisherKeyId, audience = origin, purpose, programTicket }),
                 reference = @"\\.\pipe\" + Pipe("receipt", receipt =>
                 {
                     // The receipt carries only a hash of the ticket; it must be the ticket this launch handed over.
