@@ -234,7 +234,7 @@ public sealed class ServerReporter
         // Capacity is optional but, when given, may not be below players, and an offline server
         // must report zero players.
         if (players is < 0 or > 1_000_000 || capacity is > 1_000_000 or < 0 ||
-            capacity is { } occupied && occupied < players || !online && players != 0)
+            capacity is { } limit && limit < players || !online && players != 0)
             throw GameSdkException.Invalid("Invalid server occupancy.");
         return _service.Api<ServerReceipt>(HttpMethod.Post, _path, "X-Api-Key", _key,
             new { generation, sequence, online, players, capacity }, ct);

@@ -82,7 +82,7 @@ public sealed partial class WindowsLaunch
             // A beta session is opened only when the player ticket carries a program ticket.
             if (player.ProgramTicket is { } ticket)
             {
-                var session = await new GameSessionClient(gameId, Uri.TryCreate(facts.ServiceOrigins.GetValueOrDefault("game-program"), UriKind.Absolute, out var o) ? o.GetLeftPart(UriPartial.Authority) : null).BeginAsync(ticket, ServiceClient.NewKey(), ct);
+                var session = await new GameSessionClient(gameId, Uri.TryCreate(facts.ServiceOrigins.GetValueOrDefault("game-program"), UriKind.Absolute, out var programOrigin) ? programOrigin.GetLeftPart(UriPartial.Authority) : null).BeginAsync(ticket, ServiceClient.NewKey(), ct);
                 beta = session.Beta;
             }
         }
