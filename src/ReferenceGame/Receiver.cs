@@ -136,7 +136,7 @@ namespace ReferenceGame
         public async Task<BetaDecision> ReceiveBeta(VerifiedManifest manifest, string? permit,
             string previewPipe, CancellationToken cancellation)
         {
-            if (!manifest.IncludeBetaAccess || string.IsNullOrEmpty(permit) || permit!.Length > MaxProofBytes)
+            if (!manifest.IncludeBetaAccess || string.IsNullOrEmpty(permit) || permit.Length > MaxProofBytes)
                 throw new CryptographicException("The beta permit is missing.");
             var now = DateTimeOffset.UtcNow;
             using var document = JsonDocument.Parse(_trust.VerifyLaunchPermit(permit, now));

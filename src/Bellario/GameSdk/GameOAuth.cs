@@ -56,7 +56,7 @@ public sealed class GameOAuth(GameService service, string clientId, Uri register
         }
         // State is checked before the attempt is consumed, so a forged callback cannot burn a
         // genuine attempt.
-        if (!values.TryGetValue("state", out string? received) || !CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(attempt.State), Encoding.UTF8.GetBytes(received!)))
+        if (!values.TryGetValue("state", out string? received) || !CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(attempt.State), Encoding.UTF8.GetBytes(received)))
             throw GameSdkException.Invalid("The login state does not match.");
         // Only the first matching callback proceeds; later ones fail even if the exchange failed,
         // and a new Begin is needed.

@@ -92,8 +92,7 @@ public sealed class GameService : IDisposable
                 string? code = null;
                 try
                 {
-                    byte[] bytes = await response.Content.ReadAsByteArrayAsync(deadline.Token).ConfigureAwait(false);
-                    using JsonDocument document = JsonDocument.Parse(bytes);
+                    using JsonDocument document = JsonDocument.Parse(await response.Content.ReadAsByteArrayAsync(deadline.Token).ConfigureAwait(false));
                     // The error code is taken only from a string first item of an errors array
                     // that passes Wire.IsErrorCode; an unreadable body still yields the
                     // status-based error.
@@ -106,8 +105,7 @@ public sealed class GameService : IDisposable
             }
             // The revoke path ignores the body and returns an empty object the caller disposes.
             if (empty) return JsonDocument.Parse("{}");
-            byte[] successBytes = await response.Content.ReadAsByteArrayAsync(deadline.Token).ConfigureAwait(false);
-            JsonDocument result = JsonDocument.Parse(successBytes);
+            JsonDocument result = JsonDocument.Parse(await response.Content.ReadAsByteArrayAsync(deadline.Token).ConfigureAwait(false));
             // The document is disposed before throwing, since the caller never receives it.
             if (result.RootElement.ValueKind != JsonValueKind.Object)
             {
