@@ -31,8 +31,7 @@ public sealed class LoginAttempt
     internal string State { get; }
     internal string Verifier { get; }
     /// <summary>
-    /// A plain field rather than a property, presumably so it can be changed atomically to mark the
-    /// attempt used.
+    /// A field rather than a property, so Interlocked.Exchange can mark the attempt used atomically.
     /// </summary>
     internal int Used;
     public Uri AuthorizationUrl { get; }
