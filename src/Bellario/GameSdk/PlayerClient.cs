@@ -2,7 +2,7 @@ namespace Bellario.GameSdk;
 
 public sealed class PlayerClient
 {
-    private GameService _service;
+    private readonly GameService _service;
     private readonly int _game;
     private readonly string _token;
 
@@ -89,7 +89,7 @@ public sealed class PlayerClient
 
 public sealed class PublisherClient
 {
-    private GameService _service;
+    private readonly GameService _service;
     private readonly int _game;
     private readonly string _key;
 
@@ -211,7 +211,7 @@ public sealed class PublisherClient
 
 public sealed class ServerReporter
 {
-    private GameService _service;
+    private readonly GameService _service;
     private readonly string _path;
     private readonly string _key;
 
