@@ -2,6 +2,7 @@ using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace ReferenceGame
 {
@@ -114,9 +115,9 @@ namespace ReferenceGame
             // excluded.
             if (manifest.Delivery == "environment" && manifest.ArgumentName is { } name &&
                 name != "BELLARIO_GAME_ID" &&
-                System.Text.RegularExpressions.Regex.IsMatch(name,
+                Regex.IsMatch(name,
                     @"\ABELLARIO_GAME_[A-Z][A-Z0-9_]{0,26}\z",
-                    System.Text.RegularExpressions.RegexOptions.CultureInvariant))
+                    RegexOptions.CultureInvariant))
             {
                 var value = Environment.GetEnvironmentVariable(name);
                 // The variable is cleared before validation, so a malformed ticket is still

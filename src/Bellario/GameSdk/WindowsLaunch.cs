@@ -70,14 +70,14 @@ public sealed partial class WindowsLaunch
         }
         catch (Exception ex) when (ex is not GameSdkException) { throw InvalidLaunch(); }
 
-        ReferenceGame.Launch facts;
+        Launch facts;
         PlayerTicket player;
         BetaDecision? beta = null;
         try
         {
             var manifest = new GameInstallClient(gameId, rootJwks, hasSecureLaunch: true).VerifyManifest(package);
-            facts = new ReferenceGame.Launch(gameId, requireOwnership);
-            player = new Receiver(facts, ReferenceGame.VerifiedManifest.FromClaims(manifest, package.BuildId))
+            facts = new Launch(gameId, requireOwnership);
+            player = new Receiver(facts, VerifiedManifest.FromClaims(manifest, package.BuildId))
                 .VerifyTicket(auth, new Dictionary<string, string>(facts.ServiceOrigins));
             // A beta session is opened only when the player ticket carries a program ticket.
             if (player.ProgramTicket is { } ticket)
