@@ -46,11 +46,11 @@ public sealed partial class WindowsLaunch
             rsa.ImportSubjectPublicKeyInfo(
                 Convert.FromBase64String(Initializer.ValueOf<string>(args, "--establish-key") ?? string.Empty), out _);
             // With a timeout, the pipe receive also ends when it elapses.
-            using var cts = timeout is null ? null : CancellationTokenSource.CreateLinkedTokenSource(ct);
-            cts?.CancelAfter(timeout!.Value);
+            using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            if (timeout is { } limit) cts.CancelAfter(limit);
             launch = await GameSecureLaunch.ReceiveWindowsLaunchAsync(
                 file,
-                Initializer.ValueOf<string>(args, "--startup") ?? string.Empty, rsa.ToXmlString(false), cts?.Token ?? ct);
+                Initializer.ValueOf<string>(args, "--startup") ?? string.Empty, rsa.ToXmlString(false), cts.Token);
             var dir = Path.GetDirectoryName(Environment.ProcessPath ?? string.Empty);
             // Refuses to run from a directory named "current", whether it is the whole path or the
             // last segment.
